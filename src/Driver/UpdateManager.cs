@@ -1,6 +1,7 @@
 using Moon.Driver;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Profiling;
 
 #nullable disable
 namespace Moon.Driver;
@@ -37,6 +38,20 @@ public class UpdateManager
   private bool m_isUpdating;
   private bool m_newEntriesToBeAdded;
   private List<UpdateManager.Entry> m_entriesToUpdate;
+  private bool m_enableProfiling;
+
+  static UpdateManager() => UpdateManager.ResetStatics();
+
+  public UpdateManager(UpdateType updateType, UpdateManager[] managers)
+  {
+    this.UpdateType = updateType;
+    this.m_managers = managers;
+    this.m_activeEntries = new List<UpdateManager.Entry>();
+    this.m_registrationQueue = new Queue<UpdateManager.Entry>();
+    this.m_deregistrationQueue = new Queue<UpdateManager.Entry>();
+    this.m_entryByHandler = new Dictionary<IUpdateHandlerBase, UpdateManager.Entry>(ReferenceEqualityComparer.Instance);
+    this.m_entriesToUpdate = new List<UpdateManager.Entry>();
+  }
 
   /// <summary>
   /// A read-only view over the live list, not a copy; it changes as entries are added or removed.
@@ -47,49 +62,120 @@ public class UpdateManager
 
   public static void ResetStatics()
   {
+    UpdateManager.DisableEntryManagement = false;
+    UpdateManager.m_entryPool = new Queue<UpdateManager.GenericEntry>();
+    UpdateManager.m_explicitPool = new Queue<UpdateManager.ExplicitEntry>();
+    UpdateManager.m_activeEntryCmp = new UpdateManager.ActiveEntryComparer();
+    UpdateManager.m_updatedEntryCmp = new UpdateManager.UpdatedEntryComparer();
   }
 
   public bool EnableProfiling
   {
-    get => default (bool);
+    get => this.m_enableProfiling;
     set
     {
+      this.m_enableProfiling = value;
     }
   }
 
   public void AddHandler(IUpdateHandlerBase updateHandler, int executionOrder)
   {
+    if (UpdateManager.DisableEntryManagement || this.m_entryByHandler.ContainsKey(updateHandler))
+      return;
+    UpdateManager.Entry entry = UpdateManager.GetEntryFromPool(updateHandler, this.UpdateType);
+    entry.ExecutionOrder = executionOrder + ((updateHandler as IUpdateHandlerWithExecutionOrderOffset)?.ExecutionOrderOffset ?? 0);
+    entry.NewlyAdded = true;
+    this.m_entryByHandler.Add(updateHandler, entry);
+    this.m_registrationQueue.Enqueue(entry);
+    this.m_newEntriesToBeAdded = true;
   }
 
   private void QueueForDeregistrationIfNeeded(UpdateManager.Entry entry)
   {
+    if (!this.m_isUpdating && !entry.NewlyAdded)
+    {
+      this.RemoveEntry(entry);
+      return;
+    }
+    entry.MarkedForRemoval = true;
+    this.m_deregistrationQueue.Enqueue(entry);
   }
 
   public void RemoveHandler(IUpdateHandlerBase drivable)
   {
+    if (!UpdateManager.DisableEntryManagement && this.m_entryByHandler.Remove(drivable, out UpdateManager.Entry entry))
+      this.QueueForDeregistrationIfNeeded(entry);
   }
 
   private void AddNewEntriesToActiveEntries(int updCnt)
   {
+    while (this.m_registrationQueue.TryDequeue(out UpdateManager.Entry entry))
+    {
+      entry.NewlyAdded = false;
+      entry.UpdateCounter = updCnt - 1;
+      UpdateManager.AddEntryByInsertSort(this.m_activeEntries, entry, UpdateManager.m_activeEntryCmp);
+    }
+    this.m_newEntriesToBeAdded = false;
   }
 
   private void AddNewEntriesToActiveEntriesAndEntriesToUpdate(int updCnt)
   {
+    foreach (UpdateManager.Entry entry in this.m_registrationQueue)
+    {
+      entry.UpdateCounter = updCnt - 1;
+      UpdateManager.AddEntryByInsertSort(this.m_entriesToUpdate, entry, UpdateManager.m_updatedEntryCmp);
+    }
+    this.AddNewEntriesToActiveEntries(updCnt);
   }
 
   public void Update(float deltaTime)
   {
+    int updCnt = ++this.m_updateCounter;
+    this.AddNewEntriesToActiveEntries(updCnt);
+    this.m_isUpdating = true;
+    this.m_entriesToUpdate.Clear();
+    this.m_entriesToUpdate.AddRange(this.m_activeEntries);
+    for (int i = 0; i < this.m_entriesToUpdate.Count; ++i)
+    {
+      UpdateManager.Entry entry = this.m_entriesToUpdate[i];
+      if (entry.UpdateCounter == updCnt)
+        continue;
+      entry.UpdateCounter = updCnt;
+      this.UpdateHandlerEntry(entry, deltaTime);
+      if (this.m_newEntriesToBeAdded)
+        this.AddNewEntriesToActiveEntriesAndEntriesToUpdate(updCnt);
+    }
+    this.m_isUpdating = false;
+    while (this.m_deregistrationQueue.TryDequeue(out UpdateManager.Entry entry))
+      this.RemoveEntry(entry);
   }
 
   private void UpdateHandlerEntry(UpdateManager.Entry entry, float deltaTime)
   {
+    if (!entry.ShouldUpdate)
+      return;
+    if (entry is UpdateManager.GenericEntry genericEntry && genericEntry.GenericHandler.UpdateType != UpdateType.Default && genericEntry.GenericHandler.UpdateType != this.UpdateType)
+    {
+      this.MoveEntryToCorrectManager(genericEntry);
+      return;
+    }
+    if (this.m_enableProfiling)
+      Profiler.BeginSample(entry.UpdateHandlerType);
+    entry.OnUpdate(deltaTime);
+    if (this.m_enableProfiling)
+      Profiler.EndSample();
   }
 
   private static bool ListIsValidForBinarySearch(
     List<UpdateManager.Entry> entryList,
     IComparer<UpdateManager.Entry> cmp)
   {
-    return default (bool);
+    for (int i = 1; i < entryList.Count; ++i)
+    {
+      if (cmp.Compare(entryList[i - 1], entryList[i]) > 0)
+        return false;
+    }
+    return true;
   }
 
   private static void AddEntryByInsertSort(
@@ -97,29 +183,74 @@ public class UpdateManager
     UpdateManager.Entry entry,
     IComparer<UpdateManager.Entry> cmp)
   {
+    bool binary = UpdateManager.ListIsValidForBinarySearch(entryList, cmp);
+    int low = 0;
+    int high = entryList.Count;
+    while (low < high)
+    {
+      int mid = binary ? (low + high) / 2 : low;
+      if (cmp.Compare(entryList[mid], entry) <= 0)
+        low = mid + 1;
+      else
+        high = mid;
+    }
+    entryList.Insert(low, entry);
   }
 
   private void RemoveEntry(UpdateManager.Entry entry)
   {
+    this.m_activeEntries.Remove(entry);
+    UpdateManager.ReturnEntryToPool(entry);
   }
 
   protected void MoveEntryToCorrectManager(UpdateManager.GenericEntry entry)
   {
+    UpdateManager manager = this.m_managers[(int) entry.GenericHandler.UpdateType];
+    this.m_entryByHandler.Remove(entry.Handler);
+    this.m_activeEntries.Remove(entry);
+    entry.NewlyAdded = true;
+    manager.m_entryByHandler.Add(entry.Handler, entry);
+    manager.m_registrationQueue.Enqueue(entry);
+    manager.m_newEntriesToBeAdded = true;
   }
 
   private static UpdateManager.Entry GetEntryFromPool(
     IUpdateHandlerBase handler,
     UpdateType updateType)
   {
-    return null;
+    UpdateManager.Entry entry;
+    if (handler is IUpdateHandler)
+      entry = UpdateManager.m_entryPool.TryDequeue(out UpdateManager.GenericEntry genericEntry) ? genericEntry : new UpdateManager.GenericEntry();
+    else
+    {
+      UpdateManager.ExplicitEntry explicitEntry = UpdateManager.m_explicitPool.TryDequeue(out explicitEntry) ? explicitEntry : new UpdateManager.ExplicitEntry();
+      explicitEntry.UpdateType = updateType;
+      entry = explicitEntry;
+    }
+    entry.Handler = handler;
+    entry.UpdateHandlerType = handler.GetType().Name;
+    entry.HandlerBehaviour = handler as MonoBehaviour;
+    entry.IsMonobehaviour = entry.HandlerBehaviour != null;
+    entry.HandlerGameObject = entry.HandlerBehaviour?.gameObject;
+    entry.ShouldBeAutoSuspended = entry.IsMonobehaviour;
+    entry.HandlerAsUpdateWhileDisabled = handler as IUpdateWhileDisabled;
+    return entry;
   }
 
   private static void ReturnEntryToPool(UpdateManager.Entry entry)
   {
+    entry.Reset();
+    if (entry is UpdateManager.GenericEntry genericEntry)
+      UpdateManager.m_entryPool.Enqueue(genericEntry);
+    else
+      UpdateManager.m_explicitPool.Enqueue((UpdateManager.ExplicitEntry) entry);
   }
 
   public void DumpEntries(System.IO.StreamWriter sw)
   {
+    sw.WriteLine($"{this.UpdateType}: {this.EntryCount} entries");
+    foreach (UpdateManager.Entry entry in this.m_activeEntries)
+      sw.WriteLine($"  {entry.ExecutionOrder} {entry.UpdateHandlerType}{(entry.MarkedForRemoval ? " marked for removal" : entry.ShouldUpdate ? "" : " suspended")}");
   }
 
   public abstract class Entry
@@ -148,7 +279,11 @@ public class UpdateManager
     {
       get
       {
-        return default (bool);
+        if (this.MarkedForRemoval)
+          return false;
+        if (!this.ShouldBeAutoSuspended || this.HandlerBehaviour.enabled && this.HandlerGameObject.activeInHierarchy)
+          return true;
+        return this.HandlerAsUpdateWhileDisabled != null && this.HandlerAsUpdateWhileDisabled.ShouldUpdateWhileDisabled;
       }
     }
 
@@ -156,6 +291,17 @@ public class UpdateManager
 
     public virtual void Reset()
     {
+      this.PreviousUpdateHandlerType = this.UpdateHandlerType;
+      this.UpdateHandlerType = null;
+      this.ExecutionOrder = 0;
+      this.UpdateCounter = 0;
+      this.MarkedForRemoval = false;
+      this.ShouldBeAutoSuspended = false;
+      this.HandlerBehaviour = null;
+      this.HandlerGameObject = null;
+      this.IsMonobehaviour = false;
+      this.NewlyAdded = false;
+      this.HandlerAsUpdateWhileDisabled = null;
     }
   }
 
@@ -163,7 +309,7 @@ public class UpdateManager
   {
     public int Compare(UpdateManager.Entry x, UpdateManager.Entry y)
     {
-      return default (int);
+      return x.ExecutionOrder.CompareTo(y.ExecutionOrder);
     }
   }
 
@@ -171,7 +317,8 @@ public class UpdateManager
   {
     public int Compare(UpdateManager.Entry x, UpdateManager.Entry y)
     {
-      return default (int);
+      int order = x.ExecutionOrder.CompareTo(y.ExecutionOrder);
+      return order != 0 ? order : y.UpdateCounter.CompareTo(x.UpdateCounter);
     }
   }
 
@@ -189,10 +336,13 @@ public class UpdateManager
 
     public override void OnUpdate(float deltaTime)
     {
+      this.GenericHandler.OnUpdate(deltaTime);
     }
 
     public override void Reset()
     {
+      base.Reset();
+      this.GenericHandler = null;
     }
   }
 
@@ -212,15 +362,27 @@ public class UpdateManager
       get => this.ExplicitHandler;
       // The cast uses "as", so a handler that is not an IExplicitUpdateHandlerBase is stored as
       // null rather than throwing.
-      set => this.ExplicitHandler = value as IExplicitUpdateHandlerBase;
+      set
+      {
+        this.ExplicitHandler = value as IExplicitUpdateHandlerBase;
+        this.m_updateHandler = this.UpdateType == UpdateType.Update ? value as IExplicitUpdateHandler : null;
+        this.m_lateUpdateHandler = this.UpdateType == UpdateType.LateUpdate ? value as IExplicitLateUpdateHandler : null;
+        this.m_fixedUpdateHandler = this.UpdateType == UpdateType.FixedUpdate ? value as IExplicitFixedUpdateHandler : null;
+      }
     }
 
     public override void OnUpdate(float deltaTime)
     {
+      this.m_updateHandler?.OnUpdate(deltaTime);
+      this.m_lateUpdateHandler?.OnLateUpdate(deltaTime);
+      this.m_fixedUpdateHandler?.OnFixedUpdate(deltaTime);
     }
 
     public override void Reset()
     {
+      base.Reset();
+      this.Handler = null;
+      this.UpdateType = UpdateType.Default;
     }
   }
 }

@@ -1,0 +1,6 @@
+#nullable disable
+namespace Moon;
+
+public interface IUpdateHandlerBase
+{
+}
