@@ -40,17 +40,17 @@ public class UpdateManager
   private List<UpdateManager.Entry> m_entriesToUpdate;
   private bool m_enableProfiling;
 
-  static UpdateManager() => UpdateManager.ResetStatics();
+  static UpdateManager() => ResetStatics();
 
   public UpdateManager(UpdateType updateType, UpdateManager[] managers)
   {
     this.UpdateType = updateType;
     this.m_managers = managers;
-    this.m_activeEntries = new List<UpdateManager.Entry>();
-    this.m_registrationQueue = new Queue<UpdateManager.Entry>();
-    this.m_deregistrationQueue = new Queue<UpdateManager.Entry>();
-    this.m_entryByHandler = new Dictionary<IUpdateHandlerBase, UpdateManager.Entry>(ReferenceEqualityComparer.Instance);
-    this.m_entriesToUpdate = new List<UpdateManager.Entry>();
+    this.m_activeEntries = new ();
+    this.m_registrationQueue = new ();
+    this.m_deregistrationQueue = new ();
+    this.m_entryByHandler = new (ReferenceEqualityComparer.Instance);
+    this.m_entriesToUpdate = new ();
   }
 
   /// <summary>
@@ -62,11 +62,11 @@ public class UpdateManager
 
   public static void ResetStatics()
   {
-    UpdateManager.DisableEntryManagement = false;
-    UpdateManager.m_entryPool = new Queue<UpdateManager.GenericEntry>();
-    UpdateManager.m_explicitPool = new Queue<UpdateManager.ExplicitEntry>();
-    UpdateManager.m_activeEntryCmp = new UpdateManager.ActiveEntryComparer();
-    UpdateManager.m_updatedEntryCmp = new UpdateManager.UpdatedEntryComparer();
+    DisableEntryManagement = false;
+    m_entryPool = new ();
+    m_explicitPool = new ();
+    m_activeEntryCmp = new ();
+    m_updatedEntryCmp = new ();
   }
 
   public bool EnableProfiling
@@ -80,9 +80,9 @@ public class UpdateManager
 
   public void AddHandler(IUpdateHandlerBase updateHandler, int executionOrder)
   {
-    if (UpdateManager.DisableEntryManagement || this.m_entryByHandler.ContainsKey(updateHandler))
+    if (DisableEntryManagement || this.m_entryByHandler.ContainsKey(updateHandler))
       return;
-    UpdateManager.Entry entry = UpdateManager.GetEntryFromPool(updateHandler, this.UpdateType);
+    UpdateManager.Entry entry = GetEntryFromPool(updateHandler, this.UpdateType);
     entry.ExecutionOrder = executionOrder + ((updateHandler as IUpdateHandlerWithExecutionOrderOffset)?.ExecutionOrderOffset ?? 0);
     entry.NewlyAdded = true;
     this.m_entryByHandler.Add(updateHandler, entry);
@@ -103,7 +103,7 @@ public class UpdateManager
 
   public void RemoveHandler(IUpdateHandlerBase drivable)
   {
-    if (!UpdateManager.DisableEntryManagement && this.m_entryByHandler.Remove(drivable, out UpdateManager.Entry entry))
+    if (!DisableEntryManagement && this.m_entryByHandler.Remove(drivable, out UpdateManager.Entry entry))
       this.QueueForDeregistrationIfNeeded(entry);
   }
 
@@ -113,7 +113,7 @@ public class UpdateManager
     {
       entry.NewlyAdded = false;
       entry.UpdateCounter = updCnt - 1;
-      UpdateManager.AddEntryByInsertSort(this.m_activeEntries, entry, UpdateManager.m_activeEntryCmp);
+      AddEntryByInsertSort(this.m_activeEntries, entry, m_activeEntryCmp);
     }
     this.m_newEntriesToBeAdded = false;
   }
@@ -123,7 +123,7 @@ public class UpdateManager
     foreach (UpdateManager.Entry entry in this.m_registrationQueue)
     {
       entry.UpdateCounter = updCnt - 1;
-      UpdateManager.AddEntryByInsertSort(this.m_entriesToUpdate, entry, UpdateManager.m_updatedEntryCmp);
+      AddEntryByInsertSort(this.m_entriesToUpdate, entry, m_updatedEntryCmp);
     }
     this.AddNewEntriesToActiveEntries(updCnt);
   }
@@ -183,7 +183,7 @@ public class UpdateManager
     UpdateManager.Entry entry,
     IComparer<UpdateManager.Entry> cmp)
   {
-    bool binary = UpdateManager.ListIsValidForBinarySearch(entryList, cmp);
+    bool binary = ListIsValidForBinarySearch(entryList, cmp);
     int low = 0;
     int high = entryList.Count;
     while (low < high)
@@ -200,7 +200,7 @@ public class UpdateManager
   private void RemoveEntry(UpdateManager.Entry entry)
   {
     this.m_activeEntries.Remove(entry);
-    UpdateManager.ReturnEntryToPool(entry);
+    ReturnEntryToPool(entry);
   }
 
   protected void MoveEntryToCorrectManager(UpdateManager.GenericEntry entry)
@@ -220,10 +220,10 @@ public class UpdateManager
   {
     UpdateManager.Entry entry;
     if (handler is IUpdateHandler)
-      entry = UpdateManager.m_entryPool.TryDequeue(out UpdateManager.GenericEntry genericEntry) ? genericEntry : new UpdateManager.GenericEntry();
+      entry = m_entryPool.TryDequeue(out UpdateManager.GenericEntry genericEntry) ? genericEntry : new UpdateManager.GenericEntry();
     else
     {
-      UpdateManager.ExplicitEntry explicitEntry = UpdateManager.m_explicitPool.TryDequeue(out explicitEntry) ? explicitEntry : new UpdateManager.ExplicitEntry();
+      UpdateManager.ExplicitEntry explicitEntry = m_explicitPool.TryDequeue(out explicitEntry) ? explicitEntry : new UpdateManager.ExplicitEntry();
       explicitEntry.UpdateType = updateType;
       entry = explicitEntry;
     }
@@ -241,9 +241,9 @@ public class UpdateManager
   {
     entry.Reset();
     if (entry is UpdateManager.GenericEntry genericEntry)
-      UpdateManager.m_entryPool.Enqueue(genericEntry);
+      m_entryPool.Enqueue(genericEntry);
     else
-      UpdateManager.m_explicitPool.Enqueue((UpdateManager.ExplicitEntry) entry);
+      m_explicitPool.Enqueue((UpdateManager.ExplicitEntry) entry);
   }
 
   public void DumpEntries(System.IO.StreamWriter sw)
