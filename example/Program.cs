@@ -30,19 +30,19 @@ class Clock : IUpdateHandler
 {
   public UpdateType UpdateType => UpdateType.Update;
 
-  public void OnUpdate(float delta) => Console.WriteLine($"  Clock.OnUpdate({delta})");
+  public void OnUpdate(float delta) => Console.WriteLine($"  Clock.OnUpdate {delta}");
 }
 
 class Spinner : MonoBehaviour, IUpdateHandler
 {
   public UpdateType UpdateType => UpdateType.Default;
 
-  public void OnUpdate(float delta) => Console.WriteLine($"  Spinner.OnUpdate({delta})");
+  public void OnUpdate(float delta) => Console.WriteLine($"  Spinner.OnUpdate {delta}");
 }
 
 class Physics : IExplicitLateUpdateHandler, IExplicitFixedUpdateHandler
 {
-  public void OnLateUpdate(float delta) => Console.WriteLine($"  Physics.OnLateUpdate({delta})");
+  public void OnLateUpdate(float delta) => Console.WriteLine($"  Physics.OnLateUpdate {delta}");
 
-  public void OnFixedUpdate(float delta) => Console.WriteLine($"  Physics.OnFixedUpdate({delta})");
+  public void OnFixedUpdate(float delta) => Console.WriteLine($"  Physics.OnFixedUpdate {delta}");
 }

@@ -121,6 +121,7 @@ public class UpdateManagerTests
     this.managers[0].AddHandler(h, 0);
     this.managers[1].AddHandler(this.H("d"), 1);
     this.managers[0].Update(0);
+    Assert.Empty(this.managers[0].ActiveEntries);
     Assert.Equal(2, this.managers[1].EntryCount);
     this.managers[1].Update(0);
     h.UpdateType = UpdateType.FixedUpdate;

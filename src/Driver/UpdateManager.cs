@@ -121,10 +121,7 @@ public class UpdateManager
   private void AddNewEntriesToActiveEntriesAndEntriesToUpdate(int updCnt)
   {
     foreach (UpdateManager.Entry entry in this.m_registrationQueue)
-    {
-      entry.UpdateCounter = updCnt - 1;
       AddEntryByInsertSort(this.m_entriesToUpdate, entry, m_updatedEntryCmp);
-    }
     this.AddNewEntriesToActiveEntries(updCnt);
   }
 
@@ -318,7 +315,7 @@ public class UpdateManager
     public int Compare(UpdateManager.Entry x, UpdateManager.Entry y)
     {
       int order = x.ExecutionOrder.CompareTo(y.ExecutionOrder);
-      return order != 0 ? order : y.UpdateCounter.CompareTo(x.UpdateCounter);
+      return order != 0 ? order : x.NewlyAdded.CompareTo(y.NewlyAdded);
     }
   }
 

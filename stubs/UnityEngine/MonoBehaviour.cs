@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: only the members that Moon.Driver and its callers use.
+// Stand-in for the Unity engine: only the members that Moon.Driver uses.
 #nullable disable
 namespace UnityEngine;
 
