@@ -1,4 +1,3 @@
-using Moon.Driver;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Profiling;
