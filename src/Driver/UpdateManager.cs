@@ -219,7 +219,7 @@ public class UpdateManager
       entry = m_entryPool.TryDequeue(out UpdateManager.GenericEntry genericEntry) ? genericEntry : new UpdateManager.GenericEntry();
     else
     {
-      UpdateManager.ExplicitEntry explicitEntry = m_explicitPool.TryDequeue(out explicitEntry) ? explicitEntry : new UpdateManager.ExplicitEntry();
+      UpdateManager.ExplicitEntry explicitEntry = m_explicitPool.TryDequeue(out UpdateManager.ExplicitEntry pooled) ? pooled : new UpdateManager.ExplicitEntry();
       explicitEntry.UpdateType = updateType;
       entry = explicitEntry;
     }
