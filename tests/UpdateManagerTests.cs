@@ -11,12 +11,12 @@ namespace Moon.Driver.Tests;
 public class UpdateManagerTests
 {
   private readonly List<string> log = new List<string>();
-  private readonly UpdateManager[] managers = new UpdateManager[3];
+  private readonly UpdateManager[] managers = new UpdateManager[(int) UpdateType.COUNT];
 
   public UpdateManagerTests()
   {
     UpdateManager.ResetStatics();
-    for (int i = 0; i < 3; ++i)
+    for (int i = 0; i < this.managers.Length; ++i)
       this.managers[i] = new UpdateManager((UpdateType) i, this.managers);
   }
 
@@ -105,7 +105,7 @@ public class UpdateManagerTests
   public void CallsExplicitHandlersFromTheirManagers()
   {
     Explicit e = new Explicit();
-    for (int i = 0; i < 3; ++i)
+    for (int i = 0; i < this.managers.Length; ++i)
     {
       this.managers[i].AddHandler(e, 0);
       this.managers[i].Update(i + 1);
